@@ -48,7 +48,7 @@ namespace QuavoVel
 
       DirectoryInfo di = new FileInfo(Assembly.GetEntryAssembly().Location).Directory;
       string directoryPath = di.ToString();
-      this.configurationPath = directoryPath + "\\EPBatchFacility.xml";
+      this.configurationPath = Path.Combine(directoryPath, "EPBatchFacility.xml");
     }
 
     static int Main(string[] args)
