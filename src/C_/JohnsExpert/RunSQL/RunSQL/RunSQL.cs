@@ -120,7 +120,7 @@ namespace QuavoVel
         }
         else if (key.Equals("IN") && lineItems.Length > 3 || key.Equals("OUT") && lineItems.Length > 2)
         {
-        string name = lineItems[1].ToString().ToUpper();
+        string name = lineItems[1].ToUpper();
         parameterNameList.Add(name);
 
         parameterTypeDict.Add(name, OracleTypeForTypeString(lineItems[2].ToUpper()));
@@ -132,14 +132,14 @@ namespace QuavoVel
 
 
         StringBuilder sb = new StringBuilder();
-        for (int ij = 3; ij < lineItems.Length; ij++)
+        for (int itemIndex = 3; itemIndex < lineItems.Length; itemIndex++)
         {
           if (sb.Length > 0)
           {
             sb.Append(",");
           }
 
-          sb.Append(lineItems[ij].Trim());
+          sb.Append(lineItems[itemIndex].Trim());
         }
 
         parameterValueDict.Add(name, sb.ToString());
@@ -246,8 +246,8 @@ namespace QuavoVel
 
           if (outputValues.Count > 0)
           {
-            Dictionary<string, string> mutableDictionary = new Dictionary<string, string>(outputValues);
-            foreach (string name in mutableDictionary.Keys)
+            Dictionary<string, string> outputValuesCopy = new Dictionary<string, string>(outputValues);
+            foreach (string name in outputValuesCopy.Keys)
             {
               outputValues[name] = command.Parameters[name].Value.ToString();
             }
